@@ -4,6 +4,8 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 
+using FolderMonitor.Administration;
+using FolderMonitor.Configuration;
 using FolderMonitor.Services;
 
 #endregion
@@ -27,6 +29,7 @@ namespace FolderMonitor
             // Binding uses the merged configuration, so a command-line value overrides the same
             // key from environment variables, which overrides appsettings.json.
             Settings settings = configuration.Get<Settings>();
+            ConfigurationConstants.ConfigurationFiles.Initialize(configuration);
 
             IWebHost host = new WebHostBuilder()
                 .UseConfiguration(configuration)

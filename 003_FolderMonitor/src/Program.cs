@@ -1,4 +1,5 @@
 using Autofac;
+using FolderMonitor.Configuration;
 using FolderMonitor.Services;
 using Microsoft.Extensions.Configuration;
 
@@ -23,6 +24,7 @@ public static class Program
          .AddCommandLine(args)
          .Build();
       var settings = configuration.Get<Settings>();
+      ConfigurationConstants.ConfigurationFiles.Initialize(configuration);
       // Disposing the container at the end of Main also disposes the resolved host and its
       // cancellation source.
       using var scope = Dependencies.Configure(settings);

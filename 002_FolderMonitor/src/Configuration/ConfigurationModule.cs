@@ -16,7 +16,7 @@ public class ConfigurationModule : Module
             .WithParameter("fileName", ConfigurationConstants.ConfigurationFiles.Monitor)
             .As<IRepository<MonitorSettings>>();
 
-        _ = builder.RegisterDecorator<CachingRepository<MonitorSettings>, IRepository<MonitorSettings>>();
+        builder.RegisterDecorator<CachingRepository<MonitorSettings>, IRepository<MonitorSettings>>();
 
         _ = builder.RegisterType<JsonFileRepository<UserSettings>>()
             .WithParameter("fileName", ConfigurationConstants.ConfigurationFiles.User)
@@ -24,15 +24,15 @@ public class ConfigurationModule : Module
 
         // Autofac applies decorators in registration order, so CachingRepository wraps
         // ProtectedDataRepository and the filter runs beneath it.
-        _ = builder.RegisterDecorator<ProtectedDataRepository<UserSettings>, IRepository<UserSettings>>();
+        builder.RegisterDecorator<ProtectedDataRepository<UserSettings>, IRepository<UserSettings>>();
 
-        _ = builder.RegisterDecorator<CachingRepository<UserSettings>, IRepository<UserSettings>>();
+        builder.RegisterDecorator<CachingRepository<UserSettings>, IRepository<UserSettings>>();
 
         _ = builder.RegisterType<JsonFileRepository<UserQueues>>()
             .WithParameter("fileName", ConfigurationConstants.ConfigurationFiles.Queues)
             .As<IRepository<UserQueues>>();
 
         // UserQueues gets no protection decorator, so its file is written as plain JSON.
-        _ = builder.RegisterDecorator<CachingRepository<UserQueues>, IRepository<UserQueues>>();
+        builder.RegisterDecorator<CachingRepository<UserQueues>, IRepository<UserQueues>>();
     }
 }

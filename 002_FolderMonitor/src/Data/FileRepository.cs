@@ -136,11 +136,12 @@ namespace FolderMonitor.Data
         private static bool IsFileSharingViolation(IOException ex)
         {
             // The low 16 bits of HResult carry the Win32 error code; 32 and 33 are the sharing and
-            // lock violations.
+            // lock violations. On Linux a locked file gives the errno instead: 11 (EAGAIN).
             int hResultCode = ex.HResult & 0xFFFF;
 
             return hResultCode == 32 ||  // ERROR_SHARING_VIOLATION
-                   hResultCode == 33;    // ERROR_LOCK_VIOLATION
+                   hResultCode == 33 ||  // ERROR_LOCK_VIOLATION
+                   hResultCode == 11;    // EAGAIN
         }
 
         private TEntity ReadContent(TEntity defaultValue)
@@ -273,8 +274,9 @@ namespace FolderMonitor.Data
 
         public DateTime? GetLastModifiedTime()
         {
-            // Returns the UTC write time, or DateTime.MinValue when the file does not exist.
-            return FileExists ? File.GetLastWriteTimeUtc(FilePath) : DateTime.MinValue;
+            // Returns the UTC write time, or null when the file does not exist, so a cache over a
+            // deleted file is not taken as valid.
+            return FileExists ? File.GetLastWriteTimeUtc(FilePath) : null;
         }
 
         private static bool ContentIsEmpty(TFileContent content)

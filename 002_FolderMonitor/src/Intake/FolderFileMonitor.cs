@@ -43,9 +43,9 @@ namespace FolderMonitor.Intake
             }
 
             // Only intake folders are accepted. Retrieval folders are rejected here.
-            if (folder.Type != MonitorType.Intake)
+            if (folder.Type != MonitoredFolderType.Intake)
             {
-                throw new ArgumentException($"Value must be of type { MonitorType.Intake }");
+                throw new ArgumentException($"Value must be of type { MonitoredFolderType.Intake }");
             }
 
             MonitorSettings settings = this.settingsRepository.Read();

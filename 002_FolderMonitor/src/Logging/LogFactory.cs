@@ -38,6 +38,20 @@ namespace FolderMonitor.Logging
 				.MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning);
 		}
 
+		public ILogger CreateSystem()
+		{
+			var environment = context.Resolve<ILocalEnvironment>();
+			var logPath = Path.Combine(environment.LogPath, loggingSettings.LogFileName);
+
+			var configuration = CreateConfiguration(LogEventSource.System)
+				.WriteTo.Async(sinkConfig => sinkConfig.File(logPath, retainedFileCountLimit: 90, rollingInterval: RollingInterval.Day, fileSizeLimitBytes: 10485760, shared: true, rollOnFileSizeLimit: true));
+
+			if (System.Diagnostics.Debugger.IsAttached)
+				configuration.WriteTo.Debug();
+
+			return configuration.CreateLogger();
+		}
+
 		public ILogger CreateQueue(MonitoredFolder folder)
 		{
 			if (folder == null)

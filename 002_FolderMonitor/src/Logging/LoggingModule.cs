@@ -2,7 +2,7 @@ using Autofac;
 using FolderMonitor.Logging;
 using Microsoft.Extensions.Logging;
 using Serilog;
-using Serilog.AspNetCore;
+using Serilog.Extensions.Logging;
 
 namespace FolderMonitor.Logging
 {

@@ -31,7 +31,8 @@ namespace FolderMonitor.Retrieval
                     ctx.Resolve<PendingArchiveFileFilter>(),
                     ctx.Resolve<MaxSizeFileFilter>(),
                 })
-                .As<IEnumerable<IFileFilter>>();
+                .As<IEnumerable<IFileFilter>>()
+                .PreserveExistingDefaults();
         }
     }
 }

@@ -1,3 +1,4 @@
+using Autofac;
 using FolderMonitor.Workflow.Models;
 
 

@@ -91,7 +91,7 @@ public class ProcessingService : IProcessingService
                // Cancellation throws here, leaving the loop by exception, so the stop calls below
                // run only when monitoring is switched off.
                await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
-               monitorSettings = monitorRepository.Read();
+               monitorSettings = monitorRepository.Read(new MonitorSettings());
             }
             // stop the services
             

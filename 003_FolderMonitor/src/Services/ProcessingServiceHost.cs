@@ -67,13 +67,12 @@ internal class ProcessingServiceHost : IProcessingServiceHost
 
       Console.WriteLine("Stopping service...");
          
-      // The token is cancelled before the wait below, so waiting on it throws
-      // OperationCanceledException at once; that exception is swallowed and Stop does not wait for
-      // the loop to finish.
+      // The loop is cancelled, then waited for; WaitAny returns once it has ended, whether it
+      // ran to completion, faulted or was cancelled, so the task can be disposed below.
       CancellationTokenSource.Cancel();
       try
       {
-         thread.Wait(CancellationToken);
+         Task.WaitAny(thread);
       }
       catch (OperationCanceledException)
       {

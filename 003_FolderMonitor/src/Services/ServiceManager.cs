@@ -32,6 +32,13 @@ public static class ServiceManager
       {
          shutdownEvent.Set();
       };
+      // Since .NET 10 the runtime no longer raises ProcessExit on SIGTERM, so that signal is taken
+      // here too and its default termination cancelled until Stop has run.
+      using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+      {
+         shutdownEvent.Set();
+         context.Cancel = true;
+      });
          
       Console.CancelKeyPress += (_, eventArgs) =>
       {

@@ -7,12 +7,10 @@ using System.Threading.Tasks;
 using FolderMonitor.Data;
 using FolderMonitor.Logging;
 using FolderMonitor.Configuration.Models;
-using FolderMonitor.Data.Exceptions;
 using FolderMonitor.Retrieval.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using FolderMonitor.API.Models;
-using FolderMonitor.Core.Logging;
 using FolderMonitor.Logging.Models;
 
 namespace FolderMonitor.API.Controllers

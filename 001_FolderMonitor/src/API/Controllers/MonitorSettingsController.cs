@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using System.IO;
 using FolderMonitor.Data;
 using FolderMonitor.Configuration.Models;
-using FolderMonitor.Data.Exceptions;
 using FolderMonitor.Retrieval.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;

@@ -154,14 +154,14 @@ namespace FolderMonitor.Tasks.Intake
 				// disturb the enumeration.
 				foreach (IntakeFile file in folderFileMonitor.EnumerateFiles(folder).ToArray())
 				{
-					// Filters run in registration order and the first non-Accept result wins; the
+					// Filters run in registration order and the first non-Pending result wins; the
 					// break stops later filters, so the recorded reason is the first rejecting
 					// filter's.
 					foreach (IFileFilter filter in fileFilters)
 					{
 					FileFilterResult	result = filter.Evaluate(file);
 
-						if (result.Disposition != IntakeDisposition.Accept)
+						if (result.Disposition != IntakeDisposition.Pending)
 						{
 							// Log intake file skip in the queue log so operators see
 							// why a file was rejected.
@@ -189,7 +189,7 @@ namespace FolderMonitor.Tasks.Intake
 					}
 
 					// Add to processing queue if not rejected by any filter
-					if (file.Disposition == IntakeDisposition.Accept)
+					if (file.Disposition == IntakeDisposition.Pending)
 					{
 						// Files rejected by any filter, archived or not, never reach the
 						// processing pass in this run.

@@ -129,12 +129,12 @@ namespace FolderMonitor.Tasks.Retrieval
                                             // Walks from the document's folder up through ParentId
                                             // until it reaches Guid.Empty, prepending each name.
                                             // For Finance (root) > Invoices > Paid, a document in
-                                            // Paid gives "Finance\Invoices\Paid".
+                                            // Paid gives "Finance/Invoices/Paid" (the platform's separator).
                                             do
                                             {
                                                 virtualParentFolder = string.IsNullOrEmpty(virtualParentFolder)
                                                         ? queueFolders.FirstOrDefault(x => x.Id == folderId)?.FolderName
-                                                        : queueFolders.FirstOrDefault(x => x.Id == folderId)?.FolderName + @"\" + virtualParentFolder;
+                                                        : queueFolders.FirstOrDefault(x => x.Id == folderId)?.FolderName + Path.DirectorySeparatorChar + virtualParentFolder;
                                                 folderId = queueFolders.FirstOrDefault(x => x.Id == folderId).ParentId;
                                             } while (folderId != Guid.Empty);
                                         }

@@ -1,0 +1,6 @@
+namespace FolderMonitor.Tasks.Intake;
+
+/// <summary>Task that submits the files found in the intake folders.</summary>
+public interface IProcessIntakeTask : ITaskAction
+{
+}
