@@ -191,14 +191,9 @@ namespace FolderMonitor.Intake
             
             if (enabled)
             {
-                // When enabling, children must not be null. Select throws ArgumentNullException on
-                // null.
-                List<QueueFolder> directories = children!.Select(c => new QueueFolder
-                {
-                    Id = c.Id,
-                    Name = c.Name,
-                    ParentId = c.ParentId,
-                }).ToList();
+                // When enabling, children must not be null. ToList throws ArgumentNullException on
+                // null. The folders are taken with their subfolders, so the whole tree is created.
+                List<QueueFolder> directories = children!.ToList();
 
                 HashSet<string> validChildPaths = new HashSet<string>(await this.UpdateChildFolders(folderPath, directories));
 
