@@ -12,46 +12,50 @@ using Startup = Administration::FolderMonitor.Administration.Startup;
 namespace FolderMonitor.Tests;
 
 /// <summary>
-/// The administration service's jobs, through the real Startup, container and repositories,
-/// talking to the workflow service stand-in.
+/// Hosts the administration service's real Startup, container and repositories, talking to the
+/// workflow service stand-in.
 /// </summary>
-public class AdministrationJobTests
+public abstract class AdministrationTestBase
 {
-    private readonly WorkflowServiceHost workflow = WorkflowServiceHost.Start();
-    private readonly HttpClient client;
-    private readonly string intakeRoot = TestEnvironment.NewFolder("intake");
-    private readonly string retrievalRoot = TestEnvironment.NewFolder("retrieval");
+    protected const string QueueId = TestEnvironment.PayablesQueueId;
 
-    public AdministrationJobTests()
+    protected readonly WorkflowServiceHost workflow = WorkflowServiceHost.Start();
+    protected readonly HttpClient client;
+    protected readonly string intakeRoot = TestEnvironment.NewFolder("intake");
+    protected readonly string retrievalRoot = TestEnvironment.NewFolder("retrieval");
+
+    protected AdministrationTestBase()
     {
         TestEnvironment.Reset();
         var configuration = TestEnvironment.Configuration("Administration", workflow.Settings);
         client = new TestServer(new WebHostBuilder().UseConfiguration(configuration).UseStartup<Startup>()).CreateClient();
     }
 
-    private static string QueueId => TestEnvironment.PayablesQueueId;
-
-    private async Task<JsonElement> Json(HttpResponseMessage response)
+    protected static async Task<JsonElement> Json(HttpResponseMessage response)
     {
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    private static async Task<string> Message(HttpResponseMessage response)
+    protected static async Task<string> Message(HttpResponseMessage response)
     {
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString();
     }
 
-    private async Task SignInAndRefreshQueues()
+    protected async Task SignInAndRefreshQueues()
     {
         await Json(await client.PostAsJsonAsync("api/settings/user/authenticate", new { accessToken = TestEnvironment.SampleToken }));
         await Json(await client.PostAsync("api/workflow/queues", null));
     }
 
-    private Task<HttpResponseMessage> PutMonitoring(string rootPath, string retrievalRootPath = null) =>
+    protected Task<HttpResponseMessage> PutMonitoring(string rootPath, string retrievalRootPath = null) =>
         client.PutAsJsonAsync("api/settings/monitoring", new { enabled = true, rootPath, retrievalRootPath, fileExtensions = new[] { "pdf" }, intakeMaxFileSize = 5 });
+}
 
+/// <summary>The administration service's jobs.</summary>
+public class AdministrationJobTests : AdministrationTestBase
+{
     [Fact]
     public async Task SignInStoresTheUserWithTheApiKeyProtectedAndARefusedTokenGives401()
     {

@@ -20,19 +20,19 @@ using ProgramSettings = Processing::FolderMonitor.Settings;
 namespace FolderMonitor.Tests;
 
 /// <summary>
-/// The processing service's jobs, through the container that its Program builds, talking to the
-/// workflow service stand-in.
+/// Builds the container that the processing program builds, signed in and monitoring one intake
+/// queue, talking to the workflow service stand-in.
 /// </summary>
-public sealed class ProcessingJobTests : IDisposable
+public abstract class ProcessingTestBase : IDisposable
 {
-    private const string QueueId = TestEnvironment.PayablesQueueId;
+    protected const string QueueId = TestEnvironment.PayablesQueueId;
 
-    private readonly WorkflowServiceHost workflow = WorkflowServiceHost.Start();
-    private readonly string intakeRoot = TestEnvironment.NewFolder("intake");
-    private readonly string retrievalRoot = TestEnvironment.NewFolder("retrieval");
-    private readonly IContainer container;
+    protected readonly WorkflowServiceHost workflow = WorkflowServiceHost.Start();
+    protected readonly string intakeRoot = TestEnvironment.NewFolder("intake");
+    protected readonly string retrievalRoot = TestEnvironment.NewFolder("retrieval");
+    protected readonly IContainer container;
 
-    public ProcessingJobTests()
+    protected ProcessingTestBase()
     {
         TestEnvironment.Reset();
         var configuration = TestEnvironment.Configuration("Processing", workflow.Settings);
@@ -51,22 +51,26 @@ public sealed class ProcessingJobTests : IDisposable
 
     public void Dispose() => container.Dispose();
 
-    private string QueuePath => Path.Combine(intakeRoot, "Accounts_Payable");
+    protected string QueuePath => Path.Combine(intakeRoot, "Accounts_Payable");
 
-    private void SignIn(string apiKey) =>
+    protected void SignIn(string apiKey) =>
         container.Resolve<IRepository<UserSettings>>().Write(new UserSettings
         {
             AccountId = "5343374b-61b7-4cfe-8f12-01a26f5ee331", CustomerNumber = 10001, AccountNumber = 20001, DisplayName = "Sample User", ApiKey = apiKey,
         });
 
-    private Task Run<T>() where T : ITaskAction => container.Resolve<T>().Execute(CancellationToken.None);
+    protected Task Run<T>() where T : ITaskAction => container.Resolve<T>().Execute(CancellationToken.None);
 
-    private string[] Archived(string disposition)
+    protected string[] Archived(string disposition)
     {
         var folder = Path.Combine(QueuePath, "[Archive]", disposition, DateTime.Now.ToString("yyyy-MM-dd"));
         return Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : [];
     }
+}
 
+/// <summary>The processing service's jobs.</summary>
+public sealed class ProcessingJobTests : ProcessingTestBase
+{
     [Fact]
     public async Task QueueUpdateBuildsTheMappedQueuesFolderTreeAndMarksOtherFolders()
     {
@@ -96,7 +100,7 @@ public sealed class ProcessingJobTests : IDisposable
     public async Task IntakeSubmitsAFileAndArchivesItUnderCompletedWhileAnOldZeroByteFileFails()
     {
         await Run<IUserQueueUpdateTask>();
-        File.WriteAllText(Path.Combine(QueuePath, "Finance", "invoice.pdf"), "%PDF-1.4 invoice");
+        File.WriteAllText(Path.Combine(QueuePath, "invoice.pdf"), "%PDF-1.4 invoice");
         var empty = Path.Combine(QueuePath, "empty.pdf");
         File.WriteAllBytes(empty, []);
         File.SetLastWriteTimeUtc(empty, DateTime.UtcNow.AddMinutes(-5));
