@@ -20,6 +20,7 @@ public abstract class AdministrationTestBase
     protected const string QueueId = TestEnvironment.PayablesQueueId;
 
     protected readonly WorkflowServiceHost workflow = WorkflowServiceHost.Start();
+    protected readonly TestServer server;
     protected readonly HttpClient client;
     protected readonly string intakeRoot = TestEnvironment.NewFolder("intake");
     protected readonly string retrievalRoot = TestEnvironment.NewFolder("retrieval");
@@ -28,13 +29,15 @@ public abstract class AdministrationTestBase
     {
         TestEnvironment.Reset();
         var configuration = TestEnvironment.Configuration("Administration", workflow.Settings);
-        client = new TestServer(new WebHostBuilder().UseConfiguration(configuration).UseStartup<Startup>()).CreateClient();
+        server = new TestServer(new WebHostBuilder().UseConfiguration(configuration).UseStartup<Startup>());
+        client = server.CreateClient();
     }
 
     protected static async Task<JsonElement> Json(HttpResponseMessage response)
     {
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
     protected static async Task<string> Message(HttpResponseMessage response)
@@ -75,7 +78,7 @@ public class AdministrationJobTests : AdministrationTestBase
     [Fact]
     public async Task MonitoringSettingsAreStoredAndARelativePathIsRefused()
     {
-        Assert.True((await PutMonitoring(intakeRoot, retrievalRoot)).IsSuccessStatusCode);
+        await Json(await PutMonitoring(intakeRoot, retrievalRoot));
         var stored = await Json(await client.GetAsync("api/settings/monitoring"));
         Assert.Equal(intakeRoot, stored.GetProperty("rootPath").GetString());
         Assert.Equal(retrievalRoot, stored.GetProperty("retrievalRootPath").GetString());
@@ -93,7 +96,7 @@ public class AdministrationJobTests : AdministrationTestBase
         var mappings = await Json(await client.GetAsync("api/settings/monitoring/folders"));
         Assert.Contains(QueueId, mappings.GetRawText());
 
-        Assert.True((await client.DeleteAsync($"api/settings/monitoring/folders/{QueueId}")).IsSuccessStatusCode);
+        await Json(await client.DeleteAsync($"api/settings/monitoring/folders/{QueueId}"));
         Assert.Equal(0, (await Json(await client.GetAsync("api/settings/monitoring/folders"))).GetArrayLength());
     }
 
