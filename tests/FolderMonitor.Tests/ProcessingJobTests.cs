@@ -159,16 +159,19 @@ public sealed class ProcessingJobTests : ProcessingTestBase
     }
 
     [Fact]
-    public async Task SystemLogFileIsWrittenToTheLogFolder()
+    public async Task SystemLogRecordsTheTasksStoppingOnceTheSettingsAreReset()
     {
         var host = container.Resolve<ProcessingHost>();
         host.Start();
-        await Task.Delay(TimeSpan.FromSeconds(2));
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        container.Resolve<IRepository<MonitorSettings>>().Delete();
+        await Task.Delay(TimeSpan.FromSeconds(2.5));
         host.Stop();
         var logPath = container.Resolve<ILocalEnvironment>().LogPath;
         container.Dispose();
 
-        var log = Assert.Single(Directory.GetFiles(logPath, "process-*.txt"));
-        Assert.Contains("Starting Queue Update Task", File.ReadAllText(log));
+        var log = File.ReadAllText(Assert.Single(Directory.GetFiles(logPath, "process-*.txt")));
+        Assert.Contains("Starting Retrieval Task", log);
+        Assert.Contains("Stopping Retrieval Task", log);
     }
 }
