@@ -5,7 +5,11 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
+using FolderMonitor.Configuration.Models;
+using FolderMonitor.Data;
+using FolderMonitor.Logging;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Startup = Administration::FolderMonitor.Administration.Startup;
 
@@ -109,6 +113,10 @@ public class AdministrationJobTests : AdministrationTestBase
         await Json(await client.PutAsync($"api/settings/monitoring/folders/retrieval/{QueueId}?fileNamePattern={{Vendor}}_{{Invoice Number}}", null));
         var mapping = await Json(await client.GetAsync($"api/settings/monitoring/folders/retrieval/{QueueId}"));
         Assert.Equal("Vendor_Invoice Number", mapping.GetProperty("fileNamePattern").GetString());
+        await Json(await client.PutAsync($"api/settings/monitoring/folders/retrieval/{QueueId}?fileNamePattern={{DocId}}--Paid", null));
+        var readBack = await Json(await client.GetAsync($"api/settings/monitoring/folders/retrieval/{QueueId}"));
+        await Json(await client.PostAsync($"api/settings/monitoring/folders/retrieval/{QueueId}", new StringContent(readBack.GetRawText(), Encoding.UTF8, "application/json")));
+        Assert.Equal("{DocId}--{Paid}", server.Services.GetRequiredService<IRepository<MonitorSettings>>().Read().RetrievalFolders.Single().FileNamePattern);
 
         var inside = Directory.CreateDirectory(Path.Combine(intakeRoot, "out")).FullName;
         var refused = await client.PostAsJsonAsync($"api/settings/monitoring/folders/retrieval/{QueueId}", new { overrideRetrievalPath = new[] { inside } });
@@ -139,10 +147,15 @@ public class AdministrationJobTests : AdministrationTestBase
     public async Task LogListShowsAQueueLogAndAMissingLogGives404()
     {
         await SignInAndRefreshQueues();
-        await PutMonitoring(intakeRoot);
+        await PutMonitoring(intakeRoot, retrievalRoot);
         await Json(await client.PutAsync($"api/settings/monitoring/folders/{QueueId}", null));
+        await Json(await client.PutAsync($"api/settings/monitoring/folders/retrieval/{QueueId}", null));
         var logFolder = Directory.CreateDirectory(Path.Combine(intakeRoot, "Accounts_Payable", "[Logs]")).FullName;
         File.WriteAllText(Path.Combine(logFolder, "log-20261213.txt"), "queue scanned");
+        var retrievalLogFolder = Directory.CreateDirectory(Path.Combine(retrievalRoot, "Accounts_Payable", "[Logs]")).FullName;
+        File.WriteAllText(Path.Combine(retrievalLogFolder, "log-20261213.txt"), "documents downloaded");
+        var queueLogs = server.Services.GetRequiredService<IQueueLogFileAccessor>();
+        Assert.Equal("documents downloaded", await queueLogs.ReadLogText("log-20261213.txt", QueueId, isRetrievalLog: true));
 
         var logs = await Json(await client.GetAsync("api/logs"));
         Assert.Contains(logs.EnumerateArray(), l => l.GetProperty("name").GetString() == "log-20261213.txt" && l.GetProperty("categoryId").GetString() == QueueId);

@@ -59,6 +59,40 @@ public sealed class DataRuleTests : ProcessingTestBase
     }
 
     [Fact]
+    public void RepositoryReadsTheDefaultAndWritesAfterItsFolderIsRemoved()
+    {
+        var users = container.Resolve<IRepository<UserSettings>>();
+        Directory.Delete(container.Resolve<ILocalEnvironment>().ConfigurationPath, true);
+
+        Assert.Null(users.Read());
+        users.Write(new UserSettings { ApiKey = "new-key" });
+        Assert.Equal("new-key", users.Read().ApiKey);
+    }
+
+    [Fact]
+    public void JobIndexesKeepEveryEntryAddedFromSeveralThreadsAtOnce()
+    {
+        Directory.CreateDirectory(QueuePath);
+        var intake = container.Resolve<IJobManager>();
+        var retrieval = new RetrievalJobManager();
+
+        // Eight threads of their own add twenty entries each to both indexes.
+        var threads = Enumerable.Range(0, 8).Select(t => new Thread(() =>
+        {
+            for (var i = t * 20; i < t * 20 + 20; i++)
+            {
+                intake.AddPending(new IntakeFileJob($"{i}.pdf", QueueId, QueuePath, null, null, $"job-{i}"));
+                retrieval.AddPending(new RetrievalFileJob($"job-{i}", $"p1:{i}", QueueId, retrievalRoot, null, null, []));
+            }
+        })).ToList();
+        threads.ForEach(thread => thread.Start());
+        threads.ForEach(thread => thread.Join());
+
+        Assert.Equal(160, intake.EnumeratePending(new IntakeFolder(QueueId, "Accounts Payable", "Accounts_Payable")).Count());
+        Assert.Equal(160, retrieval.GetPendingFiles(QueueId, retrievalRoot, 200).Count);
+    }
+
+    [Fact]
     public void IntakeJobIndexKeysByPathIgnoringCaseAndIsEmptyWhileMonitoringIsOff()
     {
         Directory.CreateDirectory(QueuePath);

@@ -56,7 +56,7 @@ public sealed class IntakeRuleTests : ProcessingTestBase
         var pending = FirstRejection(indexed);
         Assert.Equal((IntakeDisposition.ArchivePending, false), (pending.Disposition, pending.IsArchive));
 
-        var oversize = FirstRejection(Drop("big.pdf", 1024 * 1024));
+        var oversize = FirstRejection(Drop("big.pdf", 1024 * 1024 + 1));
         Assert.Equal((IntakeDisposition.Error, true), (oversize.Disposition, oversize.IsArchive));
         container.Resolve<IRepository<MonitorSettings>>().Modify(settings => { settings.IntakeMaxFileSize = 0; return settings; });
         Assert.Null(FirstRejection(Drop("big.pdf", 1024 * 1024)));
@@ -65,6 +65,20 @@ public sealed class IntakeRuleTests : ProcessingTestBase
         Assert.Null(FirstRejection(empty));
         File.SetLastWriteTimeUtc(empty.AbsoluteFilePath, DateTime.UtcNow.AddSeconds(-31));
         Assert.Equal("File is zero bytes and cannot be processed.", FirstRejection(empty).Reason);
+    }
+
+    [Fact]
+    public async Task TwoIntakeFoldersOfOneQueueLeaveNoQueueLogOpen()
+    {
+        container.Resolve<IRepository<MonitorSettings>>().Modify(settings => { settings.IntakeFolders.Add(new IntakeFolder(QueueId, "Accounts Payable", "Payables_Copy")); return settings; });
+        await Run<IUserQueueUpdateTask>();
+        Drop("big.pdf", 2 * 1024 * 1024);
+
+        await Run<IProcessIntakeTask>();
+
+        Assert.Single(Archived("Failed"), f => f.EndsWith("-big.pdf"));
+        var open = Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget).Where(target => target?.StartsWith(intakeRoot) == true);
+        Assert.Empty(open);
     }
 
     [Fact]

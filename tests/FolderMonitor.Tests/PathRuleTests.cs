@@ -52,6 +52,8 @@ public class PathRuleTests : AdministrationTestBase
 
         await Json(await PostOverride(ReferralsQueueId, first));
         Assert.Equal($"Path '{first}' is already configured for 'Referrals' Shared Queue", await Message(await PostOverride(QueueId, first)));
+        await Json(await PostOverride(ReferralsQueueId, Directory.CreateDirectory(Path.Combine(second, "nested")).FullName));
+        Assert.Equal($"Path '{second}' is already configured for 'Referrals' Shared Queue", await Message(await PostOverride(QueueId, second)));
     }
 
     [Fact]

@@ -82,6 +82,15 @@ public sealed class ProcessingJobTests : ProcessingTestBase
         Assert.False(File.Exists(Path.Combine(QueuePath, "Finance", "Invoices", "folder-disabled.txt")));
         Assert.True(File.Exists(Path.Combine(QueuePath, "Finance", "Retired", "folder-disabled.txt")));
         Assert.Equal(2, container.Resolve<IRepository<UserQueues>>().Read().Queues.Count);
+
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var offlineAddress = $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}/";
+        closed.Stop();
+        using var offline = ProcessingDependencies.Configure(TestEnvironment.Configuration("Processing", ("Workflow:Address", offlineAddress), ("Workflow:IntakeAddress", offlineAddress)).Get<ProgramSettings>());
+        await offline.Resolve<IUserQueueUpdateTask>().Execute(CancellationToken.None);
+        Assert.False(File.Exists(Path.Combine(QueuePath, "folder-disabled.txt")));
+        Assert.False(File.Exists(Path.Combine(QueuePath, "Finance", "folder-disabled.txt")));
     }
 
     [Fact]

@@ -23,6 +23,7 @@ public class RetrievalRuleTests
     public void FileNamesFollowThePatternTokens()
     {
         Assert.Equal("123_scan.pdf", Name(null));
+        Assert.Equal("123_a_b.pdf", Name(null, "a/b.pdf"));
         Assert.Equal($"123_Invoice_scan_Acme_Paid.pdf", Name($"{{DocId}}--{{NSDocumentType}}--{{LogicalFileName}}--{Vendor}--{{Paid}}"));
         Assert.Equal("Acme_ _x.pdf", Name($"{Vendor}--{Missing}--x"));
         Assert.Equal("A_B.pdf", Name($"{Vendor}", vendor: "A/B"));

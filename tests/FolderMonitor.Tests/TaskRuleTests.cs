@@ -1,4 +1,5 @@
 using Autofac;
+using FolderMonitor.Services;
 using FolderMonitor.Tasks;
 using FolderMonitor.Tasks.Intake;
 using Xunit;
@@ -22,5 +23,37 @@ public sealed class TaskRuleTests : ProcessingTestBase
         executor.ExecutionInterval = TimeSpan.Zero;
         Assert.True(await executor.OnExecute(task, CancellationToken.None));
         Assert.True(await container.Resolve<IPeriodicTaskExecutor>().OnExecute(task, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task BackgroundServiceStopsAfterItsLoopFailedAndStartsAgain()
+    {
+        var executor = new FailingExecutor();
+        var service = new TaskBackgroundService(executor, container.Resolve<IJobArchiveRetryTask>(), Serilog.Core.Logger.None);
+
+        await service.StartAsync(CancellationToken.None);
+        await executor.Failed.Task;
+        await service.StopAsync(CancellationToken.None);
+        executor.Failed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        await service.StartAsync(CancellationToken.None);
+
+        await executor.Failed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await service.StopAsync(CancellationToken.None);
+    }
+
+    /// <summary>An executor whose first step fails, as a step does when its disk or service is gone.</summary>
+    private sealed class FailingExecutor : ITaskExecutor
+    {
+        public TaskCompletionSource Failed { get; set; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public Task<bool> OnExecute(ITaskAction task, CancellationToken cancellationToken)
+        {
+            Failed.TrySetResult();
+            throw new IOException("The folder is not available.");
+        }
+
+        public Task<bool> Execute(ITaskAction task, CancellationToken cancellationToken) => Task.FromResult(true);
+
+        public Task OnExecuteCompleted(ITaskAction task, CancellationToken cancellationToken) => Task.CompletedTask;
     }
 }

@@ -96,6 +96,8 @@ namespace FolderMonitor.Data
         private T WithLock<T>(Func<T> action)
         {
             IOException lastError = null;
+            // The lock file sits beside the settings file, so its folder must exist first.
+            Directory.CreateDirectory(Path.GetDirectoryName(LockPath));
 
             for (int attempt = 1; attempt <= MaxAttempts; attempt++)
             {

@@ -70,7 +70,8 @@ namespace FolderMonitor.Intake
 
             private List<IntakeFileJob> ReadIndex(string queueId, string queuePath)
             {
-                // Each read and each write takes and releases the lock on its own.
+                // Each read and each write takes and releases the lock on its own; AddPending and
+                // RemovePending also hold it around both.
                 using (var mutex = LockIndex($"PRIDATIA-{queueId}"))
                 {
                     try
@@ -128,20 +129,33 @@ namespace FolderMonitor.Intake
                     throw new ArgumentNullException(nameof(file));
                 }
 
-                var pendingFiles = ReadIndex(file.QueueId, file.QueuePath);
-
-                // Entries are keyed by FilePath relative to the queue, compared
-                // case-insensitively. "Docs\A.pdf" and "docs\a.pdf" count as one entry, so adding
-                // a duplicate does nothing.
-                if (pendingFiles.Any(i => string.Equals(i.FilePath, file.FilePath, StringComparison.InvariantCultureIgnoreCase)))
+                // The lock is held from the read to the write, so a change made at the same time
+                // is not overwritten; the mutex lets this thread take it again in both.
+                using (var mutex = LockIndex($"PRIDATIA-{file.QueueId}"))
                 {
-                    // Item is already pending
-                    return;
+                    try
+                    {
+                        var pendingFiles = ReadIndex(file.QueueId, file.QueuePath);
+
+                        // Entries are keyed by FilePath relative to the queue, compared
+                        // case-insensitively. "Docs\A.pdf" and "docs\a.pdf" count as one entry, so
+                        // adding a duplicate does nothing.
+                        if (pendingFiles.Any(i => string.Equals(i.FilePath, file.FilePath, StringComparison.InvariantCultureIgnoreCase)))
+                        {
+                            // Item is already pending
+                            return;
+                        }
+
+                        pendingFiles.Add(file);
+
+                        WriteIndex(file.QueueId, file.QueuePath, pendingFiles);
+                    }
+                    finally
+                    {
+                        //Release the Mutex.
+                        mutex.ReleaseMutex();
+                    }
                 }
-
-                pendingFiles.Add(file);
-
-                WriteIndex(file.QueueId, file.QueuePath, pendingFiles);
             }
 
             /// <summary>
@@ -155,20 +169,32 @@ namespace FolderMonitor.Intake
                     throw new ArgumentNullException(nameof(file));
                 }
 
-                var pendingFiles = ReadIndex(file.QueueId, file.QueuePath);
-                // SingleOrDefault throws if the index holds more than one entry for the same path.
-                // AddPending only adds a path that is not already present.
-                var item = pendingFiles.SingleOrDefault(i => string.Equals(i.FilePath, file.FilePath, StringComparison.InvariantCultureIgnoreCase));
-
-                if (item == null)
+                // Held from the read to the write, as in AddPending.
+                using (var mutex = LockIndex($"PRIDATIA-{file.QueueId}"))
                 {
-                    // Nothing to remove 
-                    return;
+                    try
+                    {
+                        var pendingFiles = ReadIndex(file.QueueId, file.QueuePath);
+                        // SingleOrDefault throws if the index holds more than one entry for the
+                        // same path. AddPending only adds a path that is not already present.
+                        var item = pendingFiles.SingleOrDefault(i => string.Equals(i.FilePath, file.FilePath, StringComparison.InvariantCultureIgnoreCase));
+
+                        if (item == null)
+                        {
+                            // Nothing to remove 
+                            return;
+                        }
+
+                        pendingFiles.Remove(item);
+
+                        WriteIndex(file.QueueId, file.QueuePath, pendingFiles);
+                    }
+                    finally
+                    {
+                        //Release the Mutex.
+                        mutex.ReleaseMutex();
+                    }
                 }
-
-                pendingFiles.Remove(item);
-
-                WriteIndex(file.QueueId, file.QueuePath, pendingFiles);
             }
 
             /// <summary>

@@ -17,7 +17,7 @@ namespace FolderMonitor.Logging
 			if (string.IsNullOrWhiteSpace(logName))
 				throw new ArgumentException("Value cannot be null or whitespace.", nameof(logName));
 
-			var path = GetLogFilePath(logName, categoryId);
+			var path = GetLogFilePath(logName, categoryId, isRetrievalLog);
 			if (string.IsNullOrWhiteSpace(path))
 				throw new InvalidOperationException("GetLogFilePath did not provide a valid path.");
 

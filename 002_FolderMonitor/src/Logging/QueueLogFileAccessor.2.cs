@@ -54,6 +54,10 @@ namespace FolderMonitor.Logging
 				throw new ArgumentException("The queue identified by categoryId does not exist.", nameof(categoryId));
 
 			var logPath = Path.Combine(GetLogPath(settings, folder), logName);
+			// A rooted name or ".." segments would leave the log folder, so the resolved path must
+			// stay beneath it.
+			if (!Path.GetFullPath(logPath).StartsWith(Path.GetFullPath(GetLogPath(settings, folder)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+				throw new ArgumentException("The log name must refer to a file within the log folder.", nameof(logName));
 
 			return logPath;
 		}

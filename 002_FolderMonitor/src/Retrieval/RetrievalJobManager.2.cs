@@ -86,38 +86,52 @@ namespace FolderMonitor.Retrieval {
             if(file == null)
                 throw new ArgumentNullException(nameof(file));
 
-            // grab files
-            var files = ReadIndex(file.QueueId, file.QueuePath);
+            // hold the lock from the read to the write; this thread takes it again in both
+            using (var m = LockIndex("NSFM-" + file.QueueId)) {
+                try {
+                    // grab files
+                    var files = ReadIndex(file.QueueId, file.QueuePath);
 
-            // see if it exists, and if it does do nothing
-            if(files.Any((i) => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase)))
-                return;
+                    // see if it exists, and if it does do nothing
+                    if(files.Any((i) => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase)))
+                        return;
 
-            // otherwise, update
-            files.Add(file);
+                    // otherwise, update
+                    files.Add(file);
 
-            // write changes
-            WriteIndex(file.QueueId, file.QueuePath, files);
+                    // write changes
+                    WriteIndex(file.QueueId, file.QueuePath, files);
+                } finally {
+                    m.ReleaseMutex();
+                }
+            }
         }
 
         public void RemovePending(RetrievalFileJob file) {
             if(file == null)
                 throw new ArgumentNullException(nameof(file));
 
-            // grab files
-            var files = ReadIndex(file.QueueId, file.QueuePath);
+            // hold the lock from the read to the write, as in AddPending
+            using (var m = LockIndex("NSFM-" + file.QueueId)) {
+                try {
+                    // grab files
+                    var files = ReadIndex(file.QueueId, file.QueuePath);
 
-            // SingleOrDefault throws if two entries share a DocumentId; AddPending keeps ids
-            // unique, ignoring case, so at most one matches.
-            var exists = files.SingleOrDefault((i) => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase));
+                    // SingleOrDefault throws if two entries share a DocumentId; AddPending keeps
+                    // ids unique, ignoring case, so at most one matches.
+                    var exists = files.SingleOrDefault((i) => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase));
 
-            if(exists == null)
-                return;
+                    if(exists == null)
+                        return;
 
-            files.Remove(exists);
+                    files.Remove(exists);
 
-            // write changes
-            WriteIndex(file.QueueId, file.QueuePath, files);
+                    // write changes
+                    WriteIndex(file.QueueId, file.QueuePath, files);
+                } finally {
+                    m.ReleaseMutex();
+                }
+            }
         }
 
         public List<RetrievalFileJob> GetPendingFiles(string queueId, string queuePath, int downloadCount = 5) {

@@ -10,7 +10,7 @@ namespace FolderMonitor.Retrieval
 {
     /// <summary>
     /// Keeps a hidden JSON index of pending downloads in each queue folder. Every read or write of
-    /// it holds a named system mutex for that queue.
+    /// it holds a named system mutex for that queue, and an update holds it from read to write.
     /// </summary>
     public class RetrievalJobManager : IRetrievalJobManager
     {
@@ -88,14 +88,25 @@ namespace FolderMonitor.Retrieval
             if (file == null)
                 throw new ArgumentNullException(nameof(file));
 
-            var fileIndex = ReadIndex(file.QueueId, file.QueuePath);
-            // Document ids are compared case-insensitively, so re-adding a pending document is a
-            // no-op.
-            if (fileIndex.Any(i => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase)))
-                return;
+            // The lock is held from the read to the write, so a change made at the same time is
+            // not overwritten; the mutex lets this thread take it again in both.
+            using var mutex = LockIndex($"NSFM-{file.QueueId}");
 
-            fileIndex.Add(file);
-            WriteIndex(file.QueueId, file.QueuePath, fileIndex);
+            try
+            {
+                var fileIndex = ReadIndex(file.QueueId, file.QueuePath);
+                // Document ids are compared case-insensitively, so re-adding a pending document is
+                // a no-op.
+                if (fileIndex.Any(i => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase)))
+                    return;
+
+                fileIndex.Add(file);
+                WriteIndex(file.QueueId, file.QueuePath, fileIndex);
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
+            }
         }
         
         public void RemovePending(RetrievalFileJob file)
@@ -103,15 +114,25 @@ namespace FolderMonitor.Retrieval
             if (file == null)
                 throw new ArgumentNullException(nameof(file));
             
-            var fileIndex = ReadIndex(file.QueueId, file.QueuePath);
-            // SingleOrDefault throws on duplicate ids; AddPending keeps ids unique.
-            var index = fileIndex.SingleOrDefault(i => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase));
-            
-            if (index == null)
-                return;
-            
-            fileIndex.Remove(index);
-            WriteIndex(file.QueueId, file.QueuePath, fileIndex);
+            // Held from the read to the write, as in AddPending.
+            using var mutex = LockIndex($"NSFM-{file.QueueId}");
+
+            try
+            {
+                var fileIndex = ReadIndex(file.QueueId, file.QueuePath);
+                // SingleOrDefault throws on duplicate ids; AddPending keeps ids unique.
+                var index = fileIndex.SingleOrDefault(i => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase));
+
+                if (index == null)
+                    return;
+
+                fileIndex.Remove(index);
+                WriteIndex(file.QueueId, file.QueuePath, fileIndex);
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
+            }
         }
         
         /// <summary>

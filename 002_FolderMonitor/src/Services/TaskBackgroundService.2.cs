@@ -149,8 +149,9 @@ namespace FolderMonitor.Services
                 // Notify the service task to request cancellation.
                 cancellationTokenSource.Cancel();
 
-                // Wait for and dispose of the service task.
-                serviceTask.Wait(CancellationToken.None);
+                // Wait for and dispose of the service task. WaitAny does not throw for a loop that
+                // ended faulted, so the fields are still cleared and a later start runs.
+                Task.WaitAny(serviceTask);
                 // The task is disposed only after Wait has returned, because disposing an
                 // unfinished task throws.
                 serviceTask.Dispose();

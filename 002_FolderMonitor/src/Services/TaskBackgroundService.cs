@@ -117,8 +117,9 @@ namespace FolderMonitor.Services
                 cancellationTokenSource.Cancel();
 
                 // Blocks until the current pass finishes, so StopAsync returns an already
-                // completed task and ignores the caller's token.
-                serviceTask.Wait(CancellationToken.None);
+                // completed task and ignores the caller's token. WaitAny does not throw for a loop
+                // that ended faulted, so the fields are still cleared below.
+                Task.WaitAny(serviceTask);
 
                 serviceTask.Dispose();
                 cancellationTokenSource.Dispose();

@@ -211,7 +211,7 @@ namespace FolderMonitor.Workflow
             // Only the first batch of pending documents is requested (skip=0), sized and ordered
             // by the processing settings.
             var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/retrieval/{queueId}?folderId=&take={processingSettings.RetrievalDocumentBatchCount}&skip=0&retrievalStatus=Pending&sort={processingSettings.SortOrder}&skipDownloadedReferrals=true");
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
 
             // 204 passes EnsureSuccessStatusCode, so it must be checked before parsing an empty
@@ -248,6 +248,7 @@ namespace FolderMonitor.Workflow
                 if (response.StatusCode != System.Net.HttpStatusCode.OK && response.StatusCode != System.Net.HttpStatusCode.NoContent
                 && response.StatusCode != System.Net.HttpStatusCode.Forbidden && response.StatusCode != System.Net.HttpStatusCode.Unauthorized)
                 {
+                    response.Dispose();
                     throw new Exception($"Unable to download document {retrievalFileDetails.JobId} error {response.StatusCode}");
                 }
 
@@ -266,12 +267,16 @@ namespace FolderMonitor.Workflow
                 {
                     // disposition=Retain and zip=false request each file as it is, one file per
                     // request.
-                    var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/retrieval/{retrievalFileDetails.JobId}?fileName={file}&name=&disposition=Retain&zip=false");
+                    var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/retrieval/{retrievalFileDetails.JobId}?fileName={Uri.EscapeDataString(file)}&name=&disposition=Retain&zip=false");
                     var response = await httpClient.SendAsync(request);
 
                     if (response.StatusCode != System.Net.HttpStatusCode.OK && response.StatusCode != System.Net.HttpStatusCode.NoContent
                     && response.StatusCode != System.Net.HttpStatusCode.Forbidden && response.StatusCode != System.Net.HttpStatusCode.Unauthorized)
                     {
+                        // The failing response and those gathered so far are not returned.
+                        response.Dispose();
+                        foreach (var gathered in httpResponses.Values)
+                            gathered.Dispose();
                         throw new Exception($"Unable to download document {retrievalFileDetails.JobId} error {response.StatusCode}");
                     }
 
@@ -288,7 +293,7 @@ namespace FolderMonitor.Workflow
         public override async Task<Dictionary<Guid, string>> RetrievalDocumentFields(string documentId, string partitionKey)
         {
             var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/folder-monitor/fields?documentid={documentId}&partitionKey={partitionKey}");
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
             var content = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<Dictionary<Guid, string>>(content);

@@ -283,7 +283,7 @@ namespace FolderMonitor.Workflow
             // RetrievalDocumentBatchCount pending documents in SortOrder. A null queueId is sent
             // as an empty queueId parameter.
             var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.IntakeAddress, $"api/retrieval?queueId={queueId}&folderId=&take={processingSettings.RetrievalDocumentBatchCount}&skip=0&retrievalStatus=Pending&sort={processingSettings.SortOrder}");
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
 
             // EnsureSuccessStatusCode accepts 204, so the empty case needs its own check before
@@ -307,13 +307,16 @@ namespace FolderMonitor.Workflow
 
             foreach (var file in fileNames)
             {
-                var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/retrieval/{retrievalFileDetails.JobId}?fileName={file}&name=&disposition={dispositionType}&zip=false");
+                var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/retrieval/{retrievalFileDetails.JobId}?fileName={Uri.EscapeDataString(file)}&name=&disposition={dispositionType}&zip=false");
                 var response = await httpClient.SendAsync(request);
                 // 401, 403 and 204 are returned like 200 instead of throwing, so the caller must
                 // check each response's status before reading content. Any other status throws,
-                // and responses gathered for earlier files are not returned.
+                // and that response and those gathered for earlier files are disposed, not returned.
                 if (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.NoContent && response.StatusCode != HttpStatusCode.Forbidden && response.StatusCode != HttpStatusCode.Unauthorized)
                 {
+                    response.Dispose();
+                    foreach (var gathered in httpResponses.Values)
+                        gathered.Dispose();
                     throw new Exception($"Unable to download document {retrievalFileDetails.JobId} error {response.StatusCode}");
                 }
                 httpResponses[file] = response;
@@ -327,7 +330,7 @@ namespace FolderMonitor.Workflow
         public override async Task<Dictionary<Guid, string>> RetrievalDocumentFields(string documentId, string partitionKey)
         {
             var request = CreateAuthenticatedRequest(HttpMethod.Get, settings.Address, $"api/folder-monitor/fields?documentid={documentId}&partitionKey={partitionKey}");
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
 
             var documentFields = JsonConvert.DeserializeObject<Dictionary<Guid, string>>(await response.Content.ReadAsStringAsync());
@@ -342,7 +345,7 @@ namespace FolderMonitor.Workflow
             var request = CreateAuthenticatedRequest(HttpMethod.Put, settings.Address, $"api/folder-monitor/{queueId}/folderMonitorRetentionSetting");
             request.Content = new StringContent(JsonConvert.SerializeObject(folderMonitorRetentionSetting), Encoding.UTF8, "application/json");
 
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
 
             var folderMonitorRetention = JsonConvert.DeserializeObject<FolderMonitorRetentionSetting>(await response.Content.ReadAsStringAsync());

@@ -88,9 +88,9 @@ public class ProcessingService : IProcessingService
             // within about a second and the outer loop can start them again later.
             while (monitorSettings.Enabled && !cancellationToken.IsCancellationRequested)
             {
-               // Cancellation throws here, leaving the loop by exception, so the stop calls below
-               // run only when monitoring is switched off.
-               await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
+               // Cancellation ends the wait without throwing and the loop then exits, so the stop
+               // calls below run both when monitoring is switched off and when the service stops.
+               await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                monitorSettings = monitorRepository.Read(new MonitorSettings());
             }
             // stop the services
@@ -98,7 +98,7 @@ public class ProcessingService : IProcessingService
             log.Information("Stopping Job Archive Task");
             // Stop calls pass CancellationToken.None so each task can shut down fully even though
             // the service token may already be cancelled.
-            await processIntakeService.StopAsync(CancellationToken.None);
+            await jobArchiveRetryService.StopAsync(CancellationToken.None);
             
             log.Information("Stopping Process Intake Task");
             await processIntakeService.StopAsync(CancellationToken.None);

@@ -57,7 +57,7 @@ namespace FolderMonitor.API.Controllers
         {
             var monitorSettings = this.settingsRepository.Read(new MonitorSettings());
             var userQueues = this.queuesRepository.Read(new UserQueues());
-            // Unlike the list endpoint, this one leaves retention at the model default.
+            // Retention comes from the stored queue, as in the list endpoint.
             var retrievalFolder = monitorSettings.RetrievalFolders.FirstOrDefault(x => x.QueueId == queueId);
             if (retrievalFolder == null)
             {
@@ -73,7 +73,8 @@ namespace FolderMonitor.API.Controllers
                 FileNamePattern = string.IsNullOrEmpty(retrievalFolder.FileNamePattern) ? null : retrievalFolder.FileNamePattern.Replace("{", string.Empty).Replace("}", string.Empty),
                 IsFlattenFolders = retrievalFolder.IsFlattenFolders,
                 Fields = userQueues?.Queues?.FirstOrDefault(q => q.Id == retrievalFolder.QueueId)?.Fields ?? new List<QueueField>(),
-                OverrideRetrievalPath = retrievalFolder.OverrideRetrievalPath ?? new List<string>()
+                OverrideRetrievalPath = retrievalFolder.OverrideRetrievalPath ?? new List<string>(),
+                FolderMonitorRetentionSetting = userQueues?.Queues?.FirstOrDefault(q => q.Id == retrievalFolder.QueueId)?.FolderMonitorRetentionSetting ?? new FolderMonitorRetentionSetting()
             };
 
             return retrievalFolderMapping;
@@ -138,7 +139,9 @@ namespace FolderMonitor.API.Controllers
             if (retrievalFolder != null)
             {
                 retrievalFolder.IsFlattenFolders = folderMapping.IsFlattenFolders;
-                retrievalFolder.FileNamePattern = folderMapping.FileNamePattern;
+                // GET strips the braces, so each segment that is not blank, a field id or already
+                // braced gets them back; a pattern posted back unchanged keeps its tokens.
+                retrievalFolder.FileNamePattern = folderMapping.FileNamePattern == null ? null : string.Join("--", folderMapping.FileNamePattern.Split("--").Select(p => string.IsNullOrEmpty(p) || Guid.TryParse(p, out _) || p.StartsWith("{") ? p : "{" + p + "}"));
                 // The body replaces the whole override list; a null or empty list clears it.
                 retrievalFolder.OverrideRetrievalPath = folderMapping.OverrideRetrievalPath;
                 this.settingsRepository.Write(monitorSettings);
@@ -217,14 +220,14 @@ namespace FolderMonitor.API.Controllers
             if (settings.RetrievalFolders != null)
             {
                 // The queue's own entry is skipped, so saving the same override twice does not
-                // clash with itself. An overlap is found only when a new path starts with an
-                // existing one; a new parent of an existing override is accepted.
+                // clash with itself. An overlap is found when either path starts with the other,
+                // so a new parent of an existing override clashes too.
                 foreach (var retrievalFolder in settings.RetrievalFolders.Where(x => x.QueueId != queueId))
                 {
                     if (retrievalFolder.OverrideRetrievalPath != null)
                     {
                         if (retrievalFolder.OverrideRetrievalPath.Exists(x =>
-                                overrideRetrievalPath.Exists(y => y.StartsWith(x, StringComparison.InvariantCultureIgnoreCase))))
+                                overrideRetrievalPath.Exists(y => y.StartsWith(x, StringComparison.InvariantCultureIgnoreCase) || x.StartsWith(y, StringComparison.InvariantCultureIgnoreCase))))
                         {
                             // The message always names the first requested path, even when a
                             // different entry caused the clash.

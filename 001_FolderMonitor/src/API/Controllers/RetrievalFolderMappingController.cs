@@ -171,9 +171,11 @@ namespace FolderMonitor.API.Controllers
                         }
 
                         retrievalFolder.IsFlattenFolders = folderMapping.IsFlattenFolders;
-                        // The pattern is stored exactly as sent. A null pattern or override list
+                        // The GET routes hand the pattern out without braces, so each segment that
+                        // is not blank, a field id or already braced gets them back, and a pattern
+                        // posted back unchanged keeps its tokens. A null pattern or override list
                         // clears the stored one.
-                        retrievalFolder.FileNamePattern = folderMapping.FileNamePattern;
+                        retrievalFolder.FileNamePattern = folderMapping.FileNamePattern == null ? null : string.Join("--", folderMapping.FileNamePattern.Split("--").Select(p => string.IsNullOrEmpty(p) || Guid.TryParse(p, out _) || p.StartsWith("{") ? p : "{" + p + "}"));
                         retrievalFolder.OverrideRetrievalPath = folderMapping.OverrideRetrievalPath;
 
                         result = retrievalFolder;
@@ -281,8 +283,9 @@ namespace FolderMonitor.API.Controllers
             {
                 foreach (var queue in settings.RetrievalFolders.Where(x => x.QueueId != queueId))
                 {
+                    // A path inside another queue's override, or one that holds it, clashes.
                     if(queue.OverrideRetrievalPath != null)
-                    if (queue.OverrideRetrievalPath.Exists(x => overrideRetrievalPath.Exists(y => y.StartsWith(x ,StringComparison.InvariantCultureIgnoreCase))))
+                    if (queue.OverrideRetrievalPath.Exists(x => overrideRetrievalPath.Exists(y => y.StartsWith(x ,StringComparison.InvariantCultureIgnoreCase) || x.StartsWith(y, StringComparison.InvariantCultureIgnoreCase))))
                     {
                         return $"Path '{overrideRetrievalPath.FirstOrDefault()}' is already configured for '{queue.QueueName}' Shared Queue";
                     }

@@ -166,9 +166,9 @@ namespace FolderMonitor.API.Controllers
                 // new setting.
                 if (!(target is null))
                 {
-                    // The cache stores the setting from the request, not the one the service
-                    // returned.
-                    target.FolderMonitorRetentionSetting = folderMonitorRetentionSetting;
+                    // The cache stores the setting the service returned, which may differ from the
+                    // request.
+                    target.FolderMonitorRetentionSetting = result;
                     // The whole queue record is written back, so any other change made to the
                     // cache between the read and this write is overwritten.
                     queuesRepository.Write(queues);

@@ -57,7 +57,7 @@ namespace FolderMonitor.Intake.Filters
                     string message = IgnoreFileMaxSizeReason + $" Size: {sizeMegabytes}";
 
                     // If max file size is zero, allow any size
-                    if (settings.IntakeMaxFileSize != 0 && settings.IntakeMaxFileSize <= sizeMegabytes)
+                    if (settings.IntakeMaxFileSize != 0 && settings.IntakeMaxFileSize < sizeMegabytes)
                     {
                         return new FileFilterResult()
                         {

@@ -57,9 +57,8 @@ namespace FolderMonitor.Tasks.Configuration
                 Queues = new List<Queue>()
             };
 
-            // Stays null for errors other than 401/403. Folder updates then still run with
-            // whatever queues were collected, possibly none, so every folder is reported as having
-            // no queue.
+            // Stays null for errors other than 401/403. Such an error ends the run after logging,
+            // so folder states are not updated from a partial or empty queue list.
             Exception authFailure = null;
             
             try
@@ -90,6 +89,8 @@ namespace FolderMonitor.Tasks.Configuration
                     authFailure = exception;
                 }
                 SystemLog.Error(exception, "Update queues failed");
+                if (authFailure == null)
+                    return;
             }
 
             try

@@ -108,81 +108,87 @@ namespace FolderMonitor.Tasks.Intake
 				? "Intake file types are not specified."
 				: $"Looking for {string.Join(", ", settings.FileExtensions).ToUpperInvariant()} files";
 
-			foreach (var folder in settings.IntakeFolders)
+			try
 			{
-				// Keyed by queue id, case-insensitively; if two folders share a queue id, the
-				// later logger replaces the earlier one in the map.
-				var queueLog = queueLogsById[folder.QueueId] = logFactory.CreateQueue(folder) as Logger;
-
-				queueLog.ForContext("queueId", folder.QueueId).ForContext("queueName", folder.QueueName).Verbose($"Scanning queue folder {folder.FolderName} for new files\n{extensions}");
-
-				// Materialised so the folder listing is taken once and is not re-enumerated while
-				// filters change file dispositions.
-				var files = folderFileMonitor.EnumerateFiles(folder).ToArray();
-
-				foreach (var file in files)
+				foreach (var folder in settings.IntakeFolders)
 				{
-					// The first filter returning a disposition other than None decides the file's
-					// fate; later filters are not consulted.
-					foreach (var filter in fileFilters)
+					// Keyed by queue id, case-insensitively; if two folders share a queue id, the
+					// later logger replaces the earlier one in the map, which is disposed here.
+					queueLogsById.GetValueOrDefault(folder.QueueId)?.Dispose();
+					var queueLog = queueLogsById[folder.QueueId] = logFactory.CreateQueue(folder) as Logger;
+
+					queueLog.ForContext("queueId", folder.QueueId).ForContext("queueName", folder.QueueName).Verbose($"Scanning queue folder {folder.FolderName} for new files\n{extensions}");
+
+					// Materialised so the folder listing is taken once and is not re-enumerated while
+					// filters change file dispositions.
+					var files = folderFileMonitor.EnumerateFiles(folder).ToArray();
+
+					foreach (var file in files)
 					{
-						var result = filter.Evaluate(file);
+						// The first filter returning a disposition other than None decides the file's
+						// fate; later filters are not consulted.
+						foreach (var filter in fileFilters)
+						{
+							var result = filter.Evaluate(file);
 
-						if (result.Disposition == IntakeDisposition.None) continue;
+							if (result.Disposition == IntakeDisposition.None) continue;
 
-						queueLog.ForContext("queueId", folder.QueueId).ForContext("queueName", folder.QueueName).ForContext("filePath", file.FilePath).Information("File skipped by filter {Filter}\nReason: {Reason}", filter.GetType().Name, result.Reason);
+							queueLog.ForContext("queueId", folder.QueueId).ForContext("queueName", folder.QueueName).ForContext("filePath", file.FilePath).Information("File skipped by filter {Filter}\nReason: {Reason}", filter.GetType().Name, result.Reason);
 
-						file.Disposition = result.Disposition;
-						file.DispositionReason = result.Reason;
+							file.Disposition = result.Disposition;
+							file.DispositionReason = result.Reason;
 
-						break;
-					}
+							break;
+						}
 
-					// Files marked by a filter are left in place and are not turned into jobs on
-					// this run.
-					if (file.Disposition != IntakeDisposition.None) continue;
+						// Files marked by a filter are left in place and are not turned into jobs on
+						// this run.
+						if (file.Disposition != IntakeDisposition.None) continue;
 
-					refinedList.Add(file);
-				}					
-			}
+						refinedList.Add(file);
+					}					
+				}
 
-			// All folders are scanned before any file is processed, and files are handled oldest
-			// first by creation time across every folder.
-			foreach (var file in refinedList.OrderBy(f => f.Created))
-			{
-				// Every file in the list came from a folder scanned above, so its queue id has a
-				// logger in the map.
-				var queueLog = queueLogsById[file.QueueId];
+				// All folders are scanned before any file is processed, and files are handled oldest
+				// first by creation time across every folder.
+				foreach (var file in refinedList.OrderBy(f => f.Created))
+				{
+					// Every file in the list came from a folder scanned above, so its queue id has a
+					// logger in the map.
+					var queueLog = queueLogsById[file.QueueId];
 
-				queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).Information("Processing started for file {FilePath}", file.FilePath);
+					queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).Information("Processing started for file {FilePath}", file.FilePath);
 				
-				var job = await processor.Process(file);
+					var job = await processor.Process(file);
 
-				queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).Information("Processing completed for file {FilePath}\nDisposition: {Disposition}\nReason: {Reason}", file.FilePath, file.Disposition, file.DispositionReason);
+					queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).Information("Processing completed for file {FilePath}\nDisposition: {Disposition}\nReason: {Reason}", file.FilePath, file.Disposition, file.DispositionReason);
 
-				var success = await archiver.Process(job);
+					var success = await archiver.Process(job);
 
-				if (success)
-				{
-					jobManager.RemovePending(job);
+					if (success)
+					{
+						jobManager.RemovePending(job);
 
-					queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).ForContext("jobId", job.JobId).Information("Archive completed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}", job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath, job.AbsoluteArchiveLogFilePath);
-				}
-				else
-				{
-					// Failed archives are recorded as pending so the archive retry task can pick
-					// them up on a later run.
-					jobManager.AddPending(job);
+						queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).ForContext("jobId", job.JobId).Information("Archive completed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}", job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath, job.AbsoluteArchiveLogFilePath);
+					}
+					else
+					{
+						// Failed archives are recorded as pending so the archive retry task can pick
+						// them up on a later run.
+						jobManager.AddPending(job);
 
-					queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).ForContext("jobId", job.JobId).Information("Archive failed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}\nDisposition: {Disposition}\nReason: {Reason}", job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath, job.AbsoluteArchiveLogFilePath, job.Disposition, job.DispositionReason);
+						queueLog.ForContext("queueId", file.QueueId).ForContext("queuePath", file.QueuePath).ForContext("jobId", job.JobId).Information("Archive failed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}\nDisposition: {Disposition}\nReason: {Reason}", job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath, job.AbsoluteArchiveLogFilePath, job.Disposition, job.DispositionReason);
+					}
 				}
 			}
-
-			// Loggers are disposed only after all files are processed, because a file may need its
-			// queue's logger at any point in the loop.
-			foreach (var folder in settings.IntakeFolders)
+			finally
 			{
-				queueLogsById[folder.QueueId].Dispose();
+				// Loggers are disposed only after all files are processed, because a file may need
+				// its queue's logger at any point in the loop; also when the run throws.
+				foreach (var queueLog in queueLogsById.Values)
+				{
+					queueLog.Dispose();
+				}
 			}
 		}
 	}

@@ -138,149 +138,154 @@ namespace FolderMonitor.Tasks.Intake
 				? "Intake file types are not specified."
 				: "Looking for " + string.Join(", ", settings.FileExtensions).ToUpperInvariant() + " files";
 
-			foreach (IntakeFolder folder in settings.IntakeFolders)
+			try
 			{
-			// Cast to Serilog's Logger so it can be disposed after the run, since ILogger is not
-			// disposable. Folders whose QueueIds differ only in case share one slot, and the later
-			// folder's logger replaces the earlier one.
-			Logger	queueLog = queueLogsById[folder.QueueId] = (Logger) logFactory.CreateQueue(folder);
-
-				queueLog
-					.ForContext("queueId", folder.QueueId)
-					.ForContext("queueName", folder.QueueName)
-					.Verbose("Scanning queue folder " + folder.FolderName + " for new files\n" + fileTypes);
-
-				// The file list is materialized first so files archived inside the loop do not
-				// disturb the enumeration.
-				foreach (IntakeFile file in folderFileMonitor.EnumerateFiles(folder).ToArray())
+				foreach (IntakeFolder folder in settings.IntakeFolders)
 				{
-					// Filters run in registration order and the first non-Pending result wins; the
-					// break stops later filters, so the recorded reason is the first rejecting
-					// filter's.
-					foreach (IFileFilter filter in fileFilters)
+				// Cast to Serilog's Logger so it can be disposed after the run, since ILogger is not
+				// disposable. Folders whose QueueIds differ only in case share one slot, and the later
+				// folder's logger replaces the earlier one, which is disposed here.
+				queueLogsById.GetValueOrDefault(folder.QueueId)?.Dispose();
+				Logger	queueLog = queueLogsById[folder.QueueId] = (Logger) logFactory.CreateQueue(folder);
+
+					queueLog
+						.ForContext("queueId", folder.QueueId)
+						.ForContext("queueName", folder.QueueName)
+						.Verbose("Scanning queue folder " + folder.FolderName + " for new files\n" + fileTypes);
+
+					// The file list is materialized first so files archived inside the loop do not
+					// disturb the enumeration.
+					foreach (IntakeFile file in folderFileMonitor.EnumerateFiles(folder).ToArray())
 					{
-					FileFilterResult	result = filter.Evaluate(file);
-
-						if (result.Disposition != IntakeDisposition.Pending)
+						// Filters run in registration order and the first non-Pending result wins; the
+						// break stops later filters, so the recorded reason is the first rejecting
+						// filter's.
+						foreach (IFileFilter filter in fileFilters)
 						{
-							// Log intake file skip in the queue log so operators see
-							// why a file was rejected.
-							queueLog
-								.ForContext("queueId", folder.QueueId)
-								.ForContext("queueName", folder.QueueName)
-								.ForContext("filePath", file.FilePath)
-								.Information("File skipped by filter {Filter}\nReason: {Reason}", filter.GetType().Name, result.Reason);
+						FileFilterResult	result = filter.Evaluate(file);
 
-							// Update IntakeFile with filter result
-							file.Disposition = result.Disposition;
-							// Set before archiving because ArchiveErrorFile builds its error job
-							// from file.DispositionReason.
-							file.DispositionReason = result.Reason;
-
-							// Archive error files immediately so they don't get
-							// deleted without being archived.
-							if (result.IsArchive)
+							if (result.Disposition != IntakeDisposition.Pending)
 							{
-								await ArchiveErrorFile(file, queueLog);
-							}
+								// Log intake file skip in the queue log so operators see
+								// why a file was rejected.
+								queueLog
+									.ForContext("queueId", folder.QueueId)
+									.ForContext("queueName", folder.QueueName)
+									.ForContext("filePath", file.FilePath)
+									.Information("File skipped by filter {Filter}\nReason: {Reason}", filter.GetType().Name, result.Reason);
 
-							break;
+								// Update IntakeFile with filter result
+								file.Disposition = result.Disposition;
+								// Set before archiving because ArchiveErrorFile builds its error job
+								// from file.DispositionReason.
+								file.DispositionReason = result.Reason;
+
+								// Archive error files immediately so they don't get
+								// deleted without being archived.
+								if (result.IsArchive)
+								{
+									await ArchiveErrorFile(file, queueLog);
+								}
+
+								break;
+							}
+						}
+
+						// Add to processing queue if not rejected by any filter
+						if (file.Disposition == IntakeDisposition.Pending)
+						{
+							// Files rejected by any filter, archived or not, never reach the
+							// processing pass in this run.
+							filesToProcess.Add(file);
 						}
 					}
+				}
 
-					// Add to processing queue if not rejected by any filter
-					if (file.Disposition == IntakeDisposition.Pending)
+				// Process all files in temporal order (oldest first by creation timestamp)
+				foreach (IntakeFile file in filesToProcess.OrderBy(f => f.Created))
+				{
+				// Files from every folder are merged and ordered by Created across queues. Each file's
+				// QueueId must match a configured folder's QueueId, ignoring case, or this lookup
+				// throws KeyNotFoundException.
+				Logger queueLog = queueLogsById[file.QueueId];
+
+					// Determine retry key used for failure and timeout tracking
+					RetryKeyInfo retryKeyInfo = GetRetryKey(file, queueLog);
+
+					// Check if this is a deferred file that has exceeded its timeout; submit error job instead
+					if (failedAttemptCache.TryGetValue(retryKeyInfo.Key, out FailedFileData cachedData)
+						&& cachedData.HasDeferralTimedOut(DeferredFilesTTL))
 					{
-						// Files rejected by any filter, archived or not, never reach the
-						// processing pass in this run.
-						filesToProcess.Add(file);
+					// The timeout check runs before the access-denied and retry-limit checks, so a
+					// timed-out entry becomes a timeout error job however its key was derived.
+					await HandlingDeferredFile(file, queueLog, retryKeyInfo, cachedData);
+						continue;
+					}
+
+					// Access-denied files get no job, no archive and no cache update, so they are
+					// scanned and hashed again next cycle. Their key has the same format as an
+					// IO-error key, so only an entry left by an earlier IO error on the same file name
+					// can time them out through the check above.
+					if (!retryKeyInfo.IsAccessDenied)
+					{
+					IntakeFileJob job = await ProcessFileWithRetryLimitGuard(file, queueLog, retryKeyInfo);
+
+						// Attempt to archive file using job
+						if (await archiver.Process(job))
+						{
+							jobManager.RemovePending(job);
+							queueLog
+								.ForContext("queueId", file.QueueId)
+								.ForContext("queuePath", file.QueuePath)
+								.ForContext("jobId", job.JobId)
+								.Information("Archive completed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}",
+									job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath,
+									job.AbsoluteArchiveLogFilePath);
+						}
+						else
+						{
+							// The job is kept pending when archival fails; the retry-cache handling
+							// below runs either way.
+							jobManager.AddPending(job);
+							queueLog
+								.ForContext("queueId", file.QueueId)
+								.ForContext("queuePath", file.QueuePath)
+								.ForContext("jobId", job.JobId)
+								.Information("Archive failed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}\nDisposition: {Disposition}\nReason: {Reason}",
+									job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath,
+									job.AbsoluteArchiveLogFilePath, job.Disposition, job.DispositionReason);
+						}
+
+						// Handle retry cache based on disposition
+						if (job.Disposition == IntakeDisposition.Deferred)
+						{
+							// Record the deferral so the deferral timeout can be tracked;
+							// deferred attempts do not count toward the retry limit.
+							IncrementFailedAttemptCount(retryKeyInfo.Key, file, job, isDeferred: true);
+						}
+						else if (job.Disposition == IntakeDisposition.Error && !job.ArchiveSourceFileOnError)
+						{
+							// Error with no source-file archival does not archive the source.
+							// Keep retrying so a later attempt can archive the source if it succeeds, while
+							// expiring retry tracking normally and allowing the file to be processed again if necessary.
+							IncrementFailedAttemptCount(retryKeyInfo.Key, file, job, isDeferred: false);
+						}
+						else if (job.Disposition != IntakeDisposition.ArchivePending)
+						{
+							// ArchivePending leaves tracking untouched. Any other outcome, including
+							// success and an Error that archives its source, removes the entry so the
+							// next file with this key starts from zero.
+							ClearFailedAttemptCount(retryKeyInfo.Key);
+						}
 					}
 				}
 			}
-
-			// Process all files in temporal order (oldest first by creation timestamp)
-			foreach (IntakeFile file in filesToProcess.OrderBy(f => f.Created))
+			finally
 			{
-			// Files from every folder are merged and ordered by Created across queues. Each file's
-			// QueueId must match a configured folder's QueueId, ignoring case, or this lookup
-			// throws KeyNotFoundException.
-			Logger queueLog = queueLogsById[file.QueueId];
-
-				// Determine retry key used for failure and timeout tracking
-				RetryKeyInfo retryKeyInfo = GetRetryKey(file, queueLog);
-
-				// Check if this is a deferred file that has exceeded its timeout; submit error job instead
-				if (failedAttemptCache.TryGetValue(retryKeyInfo.Key, out FailedFileData cachedData)
-					&& cachedData.HasDeferralTimedOut(DeferredFilesTTL))
-				{
-				// The timeout check runs before the access-denied and retry-limit checks, so a
-				// timed-out entry becomes a timeout error job however its key was derived.
-				await HandlingDeferredFile(file, queueLog, retryKeyInfo, cachedData);
-					continue;
-				}
-
-				// Access-denied files get no job, no archive and no cache update, so they are
-				// scanned and hashed again next cycle. Their key has the same format as an
-				// IO-error key, so only an entry left by an earlier IO error on the same file name
-				// can time them out through the check above.
-				if (!retryKeyInfo.IsAccessDenied)
-				{
-				IntakeFileJob job = await ProcessFileWithRetryLimitGuard(file, queueLog, retryKeyInfo);
-
-					// Attempt to archive file using job
-					if (await archiver.Process(job))
-					{
-						jobManager.RemovePending(job);
-						queueLog
-							.ForContext("queueId", file.QueueId)
-							.ForContext("queuePath", file.QueuePath)
-							.ForContext("jobId", job.JobId)
-							.Information("Archive completed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}",
-								job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath,
-								job.AbsoluteArchiveLogFilePath);
-					}
-					else
-					{
-						// The job is kept pending when archival fails; the retry-cache handling
-						// below runs either way.
-						jobManager.AddPending(job);
-						queueLog
-							.ForContext("queueId", file.QueueId)
-							.ForContext("queuePath", file.QueuePath)
-							.ForContext("jobId", job.JobId)
-							.Information("Archive failed\nFile: {File} => {ArchiveFile}\nLog: {Log} => {ArchiveLog}\nDisposition: {Disposition}\nReason: {Reason}",
-								job.AbsoluteFilePath, job.AbsoluteArchiveFilePath, job.AbsoluteLogFilePath,
-								job.AbsoluteArchiveLogFilePath, job.Disposition, job.DispositionReason);
-					}
-
-					// Handle retry cache based on disposition
-					if (job.Disposition == IntakeDisposition.Deferred)
-					{
-						// Record the deferral so the deferral timeout can be tracked;
-						// deferred attempts do not count toward the retry limit.
-						IncrementFailedAttemptCount(retryKeyInfo.Key, file, job, isDeferred: true);
-					}
-					else if (job.Disposition == IntakeDisposition.Error && !job.ArchiveSourceFileOnError)
-					{
-						// Error with no source-file archival does not archive the source.
-						// Keep retrying so a later attempt can archive the source if it succeeds, while
-						// expiring retry tracking normally and allowing the file to be processed again if necessary.
-						IncrementFailedAttemptCount(retryKeyInfo.Key, file, job, isDeferred: false);
-					}
-					else if (job.Disposition != IntakeDisposition.ArchivePending)
-					{
-						// ArchivePending leaves tracking untouched. Any other outcome, including
-						// success and an Error that archives its source, removes the entry so the
-						// next file with this key starts from zero.
-						ClearFailedAttemptCount(retryKeyInfo.Key);
-					}
-				}
+				// Disposes every queue log created above, also when the run ends with an exception.
+				foreach (Logger queueLog in queueLogsById.Values)
+					queueLog.Dispose();
 			}
-
-			// Disposes the queue logs created above; reached only when the run finishes without an
-			// exception.
-			foreach (IntakeFolder folder in settings.IntakeFolders)
-				queueLogsById[folder.QueueId].Dispose();
 		}
 
 		/// <summary>

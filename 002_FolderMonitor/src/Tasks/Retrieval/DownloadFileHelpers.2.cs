@@ -50,9 +50,9 @@ namespace FolderMonitor.Tasks.Retrieval
             // The document id must contain ':'; the part after the first colon is used. Without a
             // colon this throws IndexOutOfRangeException.
             string docId = job.DocumentId.Split(':')[1];
-            // No file naming preferences
+            // No file naming preferences; invalid file name characters still become '_'
             if (string.IsNullOrWhiteSpace(retrievalFolder.FileNamePattern) == true)
-                return docId + "_" + logicalFileName;
+                return string.Join('_', (docId + "_" + logicalFileName).Split(Path.GetInvalidFileNameChars()));
 
             StringBuilder builder = new StringBuilder();
             List<string> names = new List<string>();

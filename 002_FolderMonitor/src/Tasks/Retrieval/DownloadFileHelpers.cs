@@ -70,9 +70,10 @@ namespace FolderMonitor.Tasks.Retrieval
             var docId = job.DocumentId.Split(':')[1];
 
             // With no pattern, the name is the document id, an underscore and the logical file
-            // name with its extension, e.g. "123_scan.pdf".
+            // name with its extension, e.g. "123_scan.pdf". As with a pattern, characters invalid
+            // in a file name, path separators among them, become '_'.
             if (string.IsNullOrWhiteSpace(retrievalFolder.FileNamePattern))
-                return (docId) + "_" + logicalFileName;
+                return string.Join('_', ((docId) + "_" + logicalFileName).Split(Path.GetInvalidFileNameChars()));
 
             var stringBuilder = new StringBuilder();
             var joinList = new List<string>();

@@ -101,6 +101,10 @@ namespace FolderMonitor.Tasks.Retrieval
                                     documents.RemoveAll(x => x.Files.Any() && x.Files.All(y => string.Equals(y.Status, "Complete", StringComparison.InvariantCultureIgnoreCase)));
                                 }
 
+                                // Each path index downloads its own jobs only, not those of earlier
+                                // indexes again.
+                                jobs.Clear();
+
                                 queueLog.ForContext("queueId", retrievalFolder.QueueId).ForContext("queueName", retrievalFolder.QueueName).Information("{Count} Retrieval Document(s) found for download in {QueueName}", documents.Count, retrievalFolder.QueueName);
 
                                 if (documents.Count > 0)
@@ -161,7 +165,7 @@ namespace FolderMonitor.Tasks.Retrieval
                                         // Blocks until every job finishes. Each job is awaited
                                         // synchronously on a pool thread, and at most
                                         // ParallelDownloadCount run at once.
-                                        Parallel.ForEach(jobs, new ParallelOptions { MaxDegreeOfParallelism = processingSettings.ParallelDownloadCount }, job => ProcessReferralDownload(job, retrievalFolder, queueLog).GetAwaiter().GetResult());
+                                        Parallel.ForEach(jobs, new ParallelOptions { MaxDegreeOfParallelism = processingSettings.ParallelDownloadCount }, job => ProcessDownload(job, retrievalFolder, queueLog).GetAwaiter().GetResult());
                                     }
                                 }
                                 else
@@ -220,6 +224,8 @@ namespace FolderMonitor.Tasks.Retrieval
                 if (retrievalDownloads.Values.Any(x => x.StatusCode == HttpStatusCode.NoContent))
                 {
                     queueLog.ForContext("queueId", job.QueueId).ForContext("jobId", job.JobId).ForContext("documentId", job.DocumentId).Warning("Document with Id " + job.DocumentId + " is not found. Removing the document from the download queue");
+                    foreach (var download in retrievalDownloads.Values)
+                        download.Dispose();
                     return;
                 }
 
@@ -228,6 +234,8 @@ namespace FolderMonitor.Tasks.Retrieval
                 if (retrievalDownloads.Values.Any(x => x.StatusCode != HttpStatusCode.OK))
                 {
                     queueLog.ForContext("queueId", job.QueueId).ForContext("jobId", job.JobId).ForContext("documentId", job.DocumentId).Information("Downloading retrieval files for the document " + job.DocumentId + " is not Completed: Process completion is pending");
+                    foreach (var download in retrievalDownloads.Values)
+                        download.Dispose();
                     return;
                 }
 
@@ -306,6 +314,8 @@ namespace FolderMonitor.Tasks.Retrieval
                 if (retrievalDownloads.Values.Any(x => x.StatusCode == HttpStatusCode.NoContent))
                 {
                     queueLog.ForContext("queueId", job.QueueId).ForContext("jobId", job.JobId).Warning("Document for referral " + job.JobId + " is not found. Removing the document from the download queue");
+                    foreach (var download in retrievalDownloads.Values)
+                        download.Dispose();
                     return;
                 }
 
@@ -314,6 +324,8 @@ namespace FolderMonitor.Tasks.Retrieval
                 if (retrievalDownloads.Values.Any(x => x.StatusCode != HttpStatusCode.OK))
                 {
                     queueLog.ForContext("queueId", job.QueueId).ForContext("jobId", job.JobId).Information("Downloading retrieval files for the  " + job.JobId + " is not Completed: Process completion is pending");
+                    foreach (var download in retrievalDownloads.Values)
+                        download.Dispose();
                     return;
                 }
 

@@ -280,6 +280,8 @@ namespace FolderMonitor.Tasks.Retrieval
                         .ForContext("jobId", job.JobId)
                         .ForContext("documentId", job.DocumentId)
                         .Warning("Document with Id {DocumentId} is not found. Removing the document from the download queue", job.DocumentId);
+                    foreach (var download in retrievalDownloads.Values)
+                        download.Dispose();
                     return;
                 }
 
@@ -291,6 +293,8 @@ namespace FolderMonitor.Tasks.Retrieval
                           .ForContext("jobId", job.JobId)
                           .ForContext("documentId", job.DocumentId)
                           .Information("Downloading retrieval files for the document {DocumentId} is not Completed: Process completion is pending", job.DocumentId);
+                    foreach (var download in retrievalDownloads.Values)
+                        download.Dispose();
                     return;
                 }
 
