@@ -138,8 +138,8 @@ namespace FolderMonitor.Intake
                         var pendingFiles = ReadIndex(file.QueueId, file.QueuePath);
 
                         // Entries are keyed by FilePath relative to the queue, compared
-                        // case-insensitively. "Docs\A.pdf" and "docs\a.pdf" count as one entry, so
-                        // adding a duplicate does nothing.
+                        // case-insensitively. "Docs\A.pdf" and "docs\a.pdf" count as one entry, so adding
+                        // a duplicate does nothing.
                         if (pendingFiles.Any(i => string.Equals(i.FilePath, file.FilePath, StringComparison.InvariantCultureIgnoreCase)))
                         {
                             // Item is already pending
@@ -175,8 +175,8 @@ namespace FolderMonitor.Intake
                     try
                     {
                         var pendingFiles = ReadIndex(file.QueueId, file.QueuePath);
-                        // SingleOrDefault throws if the index holds more than one entry for the
-                        // same path. AddPending only adds a path that is not already present.
+                        // SingleOrDefault throws if the index holds more than one entry for the same path.
+                        // AddPending only adds a path that is not already present.
                         var item = pendingFiles.SingleOrDefault(i => string.Equals(i.FilePath, file.FilePath, StringComparison.InvariantCultureIgnoreCase));
 
                         if (item == null)

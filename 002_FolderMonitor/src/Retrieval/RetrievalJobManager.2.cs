@@ -117,8 +117,8 @@ namespace FolderMonitor.Retrieval {
                     // grab files
                     var files = ReadIndex(file.QueueId, file.QueuePath);
 
-                    // SingleOrDefault throws if two entries share a DocumentId; AddPending keeps
-                    // ids unique, ignoring case, so at most one matches.
+                    // SingleOrDefault throws if two entries share a DocumentId; AddPending keeps ids
+                    // unique, ignoring case, so at most one matches.
                     var exists = files.SingleOrDefault((i) => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase));
 
                     if(exists == null)

@@ -95,8 +95,8 @@ namespace FolderMonitor.Retrieval
             try
             {
                 var fileIndex = ReadIndex(file.QueueId, file.QueuePath);
-                // Document ids are compared case-insensitively, so re-adding a pending document is
-                // a no-op.
+                // Document ids are compared case-insensitively, so re-adding a pending document is a
+                // no-op.
                 if (fileIndex.Any(i => string.Equals(i.DocumentId, file.DocumentId, StringComparison.InvariantCultureIgnoreCase)))
                     return;
 
